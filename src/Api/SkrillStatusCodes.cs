@@ -12,6 +12,7 @@ internal static class SkrillStatusCodes
         return value switch
         {
             "2" => SkrillTransactionStatus.Processed,
+            "1" => SkrillTransactionStatus.PendingReview,
             "0" => SkrillTransactionStatus.Pending,
             "-1" => SkrillTransactionStatus.Cancelled,
             "-2" => SkrillTransactionStatus.Failed,
@@ -31,7 +32,7 @@ internal static class SkrillStatusCodes
         // failed.
         return status switch
         {
-            SkrillTransactionStatus.Processed => GatewayPaymentState.Processed,
+            SkrillTransactionStatus.Processed => GatewayPaymentState.Paid,
 
             SkrillTransactionStatus.Failed or
             SkrillTransactionStatus.Cancelled or

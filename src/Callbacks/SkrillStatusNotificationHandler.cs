@@ -69,7 +69,7 @@ internal sealed class SkrillStatusNotificationHandler
             || call.Method != PluginRouteMethod.Post
             || !string.Equals(call.Route, Route, StringComparison.Ordinal))
         {
-            return PluginReply.Problem(404, "SKRILL_ROUTE_UNKNOWN");
+            return PluginReply.Problem(404, SkrillNotificationCodes.RouteUnknown);
         }
 
         // Size is checked before decoding, so an oversized body is never decoded. An empty body is
@@ -82,7 +82,7 @@ internal sealed class SkrillStatusNotificationHandler
             // Deliberately no body echo: a notification this plugin cannot even read is noise, and the
             // raw text can be many KB of arbitrary note content.
             _logger.LogWarning("Skrill notification refused: the body is not a readable notification.");
-            return Problem("SKRILL_NOTIFICATION_MALFORMED");
+            return Problem(SkrillNotificationCodes.Malformed);
         }
 
         // Only the field for the configured digest is read. If it is absent, the signature stays
@@ -96,14 +96,14 @@ internal sealed class SkrillStatusNotificationHandler
         if (!SkrillSignature.Verify(_settings.Signature, _settings.SecretWord, signed, signature))
         {
             _logger.LogWarning("Skrill notification refused: the signature does not verify.");
-            return PluginReply.Problem(403, "SKRILL_SIGNATURE_INVALID");
+            return PluginReply.Problem(403, SkrillNotificationCodes.SignatureInvalid);
         }
 
         // pay_to_email is unsigned, so it is checked only after the signature has passed.
         if (!IsOwnMerchant(fields, signed))
         {
             _logger.LogWarning("Skrill notification refused: it names another merchant account.");
-            return PluginReply.Problem(403, "SKRILL_MERCHANT_MISMATCH");
+            return PluginReply.Problem(403, SkrillNotificationCodes.MerchantMismatch);
         }
 
         // transaction_id is looked up as the order number the order was recorded under.
@@ -112,14 +112,14 @@ internal sealed class SkrillStatusNotificationHandler
         {
             // A notification for an order this plugin never created is refused rather than applied.
             _logger.LogWarning("Skrill notification refused: it names an order this plugin did not create.");
-            return Problem("SKRILL_ORDER_UNKNOWN");
+            return Problem(SkrillNotificationCodes.OrderUnknown);
         }
 
         // Compares the amount and currency fields, not mb_amount or mb_currency.
         if (!MatchesExpected(fields, expected))
         {
             _logger.LogWarning("Skrill notification refused: the amount or currency differs from the order.");
-            return Problem("SKRILL_AMOUNT_MISMATCH");
+            return Problem(SkrillNotificationCodes.AmountMismatch);
         }
 
         // Marking comes after every check, so a refused notification never uses up the claim and a

@@ -23,39 +23,39 @@ internal static class SkrillSettingsReader
 
         // Optional already turns whitespace-only into null, so a blank value fails as missing
         // rather than as invalid.
-        string rawEmail = Require(configuration, "merchantEmail").Trim();
+        string rawEmail = Require(configuration, SkrillSettingKeys.MerchantEmail).Trim();
         if (rawEmail.Length > MaxMerchantEmailLength || !LooksLikeEmail(rawEmail))
         {
-            throw Invalid("merchantEmail");
+            throw Invalid(SkrillSettingKeys.MerchantEmail);
         }
 
         // Like every value read here, the secrets are trimmed, so surrounding spaces never reach a
         // signature.
-        string secretWord = Require(configuration, "secretWord");
-        string apiPassword = Require(configuration, "apiPassword");
+        string secretWord = Require(configuration, SkrillSettingKeys.SecretWord);
+        string apiPassword = Require(configuration, SkrillSettingKeys.ApiPassword);
 
         // Upper-cased here so the stored code matches the ordinal currency comparison made on
         // notifications.
-        string rawCurrency = Require(configuration, "currency").Trim().ToUpperInvariant();
+        string rawCurrency = Require(configuration, SkrillSettingKeys.Currency).Trim().ToUpperInvariant();
         if (!SkrillCurrencies.TryGetNumeric(rawCurrency, out string numeric))
         {
-            throw Invalid("currency");
+            throw Invalid(SkrillSettingKeys.Currency);
         }
 
-        string? merchantId = Optional(configuration, "merchantId");
+        string? merchantId = Optional(configuration, SkrillSettingKeys.MerchantId);
         if (merchantId is not null
             && (merchantId.Length > MaxMerchantIdLength || !merchantId.All(char.IsAsciiDigit)))
         {
-            throw Invalid("merchantId");
+            throw Invalid(SkrillSettingKeys.MerchantId);
         }
 
         // A missing value means MD5. The match is case-sensitive after trimming, so "SHA256"
         // throws.
-        SkrillSignatureKind signature = Optional(configuration, "signature") switch
+        SkrillSignatureKind signature = Optional(configuration, SkrillSettingKeys.Signature) switch
         {
             null or Md5Value => SkrillSignatureKind.Md5,
             Sha256Value => SkrillSignatureKind.Sha256,
-            _ => throw Invalid("signature"),
+            _ => throw Invalid(SkrillSettingKeys.Signature),
         };
 
         return new SkrillSettings(
@@ -74,7 +74,7 @@ internal static class SkrillSettingsReader
 
     private static string? Optional(IConfiguration configuration, string key)
     {
-        string? value = configuration["integration:skrill:" + key];
+        string? value = configuration["integration:" + SkrillSettingKeys.PluginId + ":" + key];
         return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
 

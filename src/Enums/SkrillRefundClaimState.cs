@@ -6,7 +6,7 @@ internal enum SkrillRefundClaimState
     /// <summary>The claim is taken; Skrill has not yet answered.</summary>
     Claimed = 1,
 
-    /// <summary>Skrill answered; the completion is not yet done.</summary>
+    /// <summary>Skrill's refund is done and its reference recorded.</summary>
     Completed = 2,
 
     /// <summary>Skrill could not be asked or understood; a person must check it.</summary>

@@ -13,4 +13,5 @@ internal enum SkrillTransactionStatus
     Cancelled = 3,
     Failed = 4,
     Chargeback = 5,
+    PendingReview = 6,
 }

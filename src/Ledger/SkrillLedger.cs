@@ -116,7 +116,7 @@ internal sealed class SkrillLedger
 
         // Anything other than a done marker, including "started", is Unresolved.
         return existing is not null && existing.StartsWith(RefundDonePrefix, StringComparison.Ordinal)
-            ? new SkrillRefundClaim(SkrillRefundClaimState.AlreadyRefunded, existing[RefundDonePrefix.Length..])
+            ? new SkrillRefundClaim(SkrillRefundClaimState.Completed, existing[RefundDonePrefix.Length..])
             : new SkrillRefundClaim(SkrillRefundClaimState.Unresolved, null);
     }
 

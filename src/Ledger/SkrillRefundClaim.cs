@@ -5,5 +5,5 @@ namespace Renrelia.Hostpanel.Plugins.Skrill.Ledger;
 /// <summary>The result of trying to win the right to refund one order.</summary>
 /// <param name="State">Whether the caller may refund, must stop, or cannot tell.</param>
 /// <param name="Reference">Skrill's reference of the earlier refund; only set for
-/// <see cref="SkrillRefundClaimState.AlreadyRefunded"/>.</param>
+/// <see cref="SkrillRefundClaimState.Completed"/>.</param>
 internal sealed record SkrillRefundClaim(SkrillRefundClaimState State, string? Reference);
