@@ -95,7 +95,7 @@ public sealed class PluginHttp
         try
         {
             await using Stream stream = await response.Content.ReadAsStreamAsync(linked.Token).ConfigureAwait(false);
-            var buffer = new MemoryStream();
+            using var buffer = new MemoryStream();
             var chunk = new byte[8192];
             int read;
             while ((read = await stream.ReadAsync(chunk, linked.Token).ConfigureAwait(false)) > 0)

@@ -30,7 +30,7 @@ internal sealed class Harness : IPluginHostPaymentApi
             SecretWord,
             "api-password",
             settings.Contains("signature=sha256"),
-            async (address, body, ct) => LastReply = await Plugin!.HandleAsync(
+            async (address, body, ct) => LastReply = await Plugin.HandleAsync(
                 Call(address.AbsoluteUri[CallbackBase.Length..], body), ct));
         Plugin = new SkrillPaymentPlugin(
             Config(settings), new Clients(handler ?? Skrill), Store, NullLogger<SkrillPaymentPlugin>.Instance);
