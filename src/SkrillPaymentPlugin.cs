@@ -319,7 +319,8 @@ public sealed class SkrillPaymentPlugin : IPaymentPlugin, IPluginEndpoints
         if (status is SkrillTransactionStatus.Processed or SkrillTransactionStatus.PendingReview
             && answer.MbTransactionId is { Length: > 0 } reference)
         {
-            await this.ledger.CompleteRefundAsync(instruction.RefundId, reference, ct)
+            // CancellationToken.None, as above: a cancelled call still records the reference.
+            await this.ledger.CompleteRefundAsync(instruction.RefundId, reference, CancellationToken.None)
                 .ConfigureAwait(false);
             return reference;
         }
@@ -328,7 +329,9 @@ public sealed class SkrillPaymentPlugin : IPaymentPlugin, IPluginEndpoints
         {
             // A refusal is final, so the claim is released: the host's next attempt at the
             // same refund is a new attempt with the same id, and is allowed to try again.
-            await this.ledger.ReleaseRefundAsync(instruction.RefundId, ct).ConfigureAwait(false);
+            // CancellationToken.None, as above, so that a cancelled call still releases it.
+            await this.ledger.ReleaseRefundAsync(instruction.RefundId, CancellationToken.None)
+                .ConfigureAwait(false);
             throw new SkrillApiException(
                 "Skrill declined the refund (" + (answer.Error ?? "no error code") + ").");
         }
