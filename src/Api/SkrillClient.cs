@@ -1,10 +1,8 @@
-using System.Collections.Frozen;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Hostpanel.Sdk.Plugins.Http;
 using Renrelia.Hostpanel.Plugins.Skrill.Configuration;
-using Renrelia.Hostpanel.Plugins.Skrill.Enums;
 
 namespace Renrelia.Hostpanel.Plugins.Skrill.Api;
 
