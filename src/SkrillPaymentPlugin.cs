@@ -359,7 +359,7 @@ public sealed class SkrillPaymentPlugin : IPaymentPlugin, IPluginEndpoints
         string? rawStatus,
         CancellationToken ct)
     {
-        string? currency = fields.TryGetValue("currency", out string? c) ? c : null;
+        fields.TryGetValue("currency", out string? currency);
         // The currency is compared ordinally with the account's alpha code, so a differently cased
         // code leaves the payment pending.
         if (!string.Equals(currency, settings.CurrencyAlpha, StringComparison.Ordinal)

@@ -23,8 +23,8 @@ internal static class SkrillSettingsReader
 
         // Optional already turns whitespace-only into null, so a blank value fails as missing
         // rather than as invalid.
-        string rawEmail = Require(configuration, SkrillSettingKeys.MerchantEmail).Trim();
-        if (rawEmail.Length > MaxMerchantEmailLength || !LooksLikeEmail(rawEmail))
+        string merchantEmail = Require(configuration, SkrillSettingKeys.MerchantEmail);
+        if (merchantEmail.Length > MaxMerchantEmailLength || !LooksLikeEmail(merchantEmail))
         {
             throw Invalid(SkrillSettingKeys.MerchantEmail);
         }
@@ -36,8 +36,8 @@ internal static class SkrillSettingsReader
 
         // Upper-cased here so the stored code matches the ordinal currency comparison made on
         // notifications.
-        string rawCurrency = Require(configuration, SkrillSettingKeys.Currency).Trim().ToUpperInvariant();
-        if (!SkrillCurrencies.TryGetNumeric(rawCurrency, out string numeric))
+        string currencyAlpha = Require(configuration, SkrillSettingKeys.Currency).ToUpperInvariant();
+        if (!SkrillCurrencies.TryGetNumeric(currencyAlpha, out string numeric))
         {
             throw Invalid(SkrillSettingKeys.Currency);
         }
@@ -59,10 +59,10 @@ internal static class SkrillSettingsReader
         };
 
         return new SkrillSettings(
-            MerchantEmail: rawEmail,
+            MerchantEmail: merchantEmail,
             SecretWord: secretWord,
             ApiPassword: apiPassword,
-            CurrencyAlpha: rawCurrency,
+            CurrencyAlpha: currencyAlpha,
             CurrencyNumeric: numeric,
             MerchantId: merchantId,
             Signature: signature);
