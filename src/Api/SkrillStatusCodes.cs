@@ -28,7 +28,7 @@ internal static class SkrillStatusCodes
     /// </summary>
     public static GatewayPaymentState ToState(SkrillTransactionStatus status)
     {
-        // Unknown maps to Pending, so an unrecognised code never marks a payment processed or
+        // Unknown maps to Pending, so an unrecognised code never marks a payment paid or
         // failed.
         return status switch
         {

@@ -14,7 +14,7 @@ namespace Renrelia.Hostpanel.Plugins.Skrill.Configuration;
 /// The numeric form of the currency, resolved once here rather than per call.
 /// </param>
 /// <param name="MerchantId">Optional second proof, checked against each notification.</param>
-/// <param name="Signature">Which digest every request and notification is signed with.</param>
+/// <param name="Signature">Which digest status notifications are signed with.</param>
 internal sealed record SkrillSettings(
     [property: SecretMember]
     string MerchantEmail,

@@ -8,7 +8,7 @@ namespace Renrelia.Hostpanel.Plugins.Skrill.Ledger;
 
 /// <summary>
 /// Idempotent state a Skrill payment needs across calls: the amount an order is expected to be charged,
-/// the one refund per order, and the one processing of each status notification.
+/// the sending of each refund once, and the one processing of each status notification.
 /// </summary>
 /// <remarks>
 /// Skrill exposes no payment reference to tie a charge, a refund and a
@@ -28,7 +28,7 @@ internal sealed class SkrillLedger
     private const string RefundPrefix = "refund:";
     private const string NotificationPrefix = "notice:";
 
-    // A refund marker is claimed empty before Skrill is called, so a process that dies mid-request -- or
+    // A refund marker is claimed before Skrill is called, so a process that dies mid-request -- or
     // a retry of the form -- never refunds twice even though Skrill has no refund identifier to make
     // the refund itself idempotent.
     private const string RefundStarted = "started";

@@ -7,7 +7,7 @@ namespace Renrelia.Hostpanel.Plugins.Skrill.Signatures;
 /// <summary>
 /// The fields covered by a Skrill signature, before the secret is taken into account.
 /// </summary>
-/// <param name="MerchantId">The merchant account email.</param>
+/// <param name="MerchantId">The merchant account's id as posted.</param>
 /// <param name="TransactionId">The host's order number.</param>
 /// <param name="MbAmount">The amount as posted.</param>
 /// <param name="MbCurrency">The currency code as posted.</param>
